@@ -494,6 +494,13 @@ namespace ResourceHelperUtil
     }
 
     /// <summary>
+    /// Base of the file and directory items of a ResourceMoveTask.
+    /// </summary>
+    public class ResourceMoveTaskItem
+    {
+    }
+
+    /// <summary>
     /// One file to move: its full source path, its full destination path and its length in bytes at
     /// scan time.
     /// </summary>
