@@ -477,10 +477,10 @@ namespace ResourceHelperUtil
             set { size = value; }
         }
 
-        private List<ResourceMoveTaskItem> resoureList = new List<ResourceMoveTaskItem>();
+        private List<ResourceMoveTaskItem> resourceList = new List<ResourceMoveTaskItem>();
         public List<ResourceMoveTaskItem> ResourceList
         {
-            get { return resoureList; }
+            get { return resourceList; }
         }
 
         /// <summary>
@@ -488,7 +488,7 @@ namespace ResourceHelperUtil
         /// </summary>
         public bool isEmpty {
             get {
-                return resoureList.Count == 0;
+                return resourceList.Count == 0;
             }
         }
     }
