@@ -448,8 +448,7 @@ namespace ResourceHelperUtil
         /// </summary>
         public static string getPredictLeftTimeStr(long size, double predictMoveSpeed)
         {
-            double sizeMb = (double)size;
-            double timeS = sizeMb / predictMoveSpeed; // 移动的速度大约在15-30M/S
+            double timeS = size / predictMoveSpeed; // 移动的速度大约在15-30M/S
             int leftTime = (int)timeS;
             if (leftTime < 60)
             {
